@@ -183,11 +183,14 @@ namespace Roi
             return "\"" + text.Replace("\"", "\"\"") + "\"";
         }
 
+        /// <summary>CSV 与 Excel 导出共用的表头。</summary>
+        public const string ExportHeader = "商品名称,SKU名称,售价（元）,货运成本（元）,售前退货率,1小时内退款率,售后退货率,平台扣点加扣税,保本ROI,ROI出价,净成交ROI出价,毛利率,店铺名称,端口名称,状态";
+
         public static void Export(string path, IEnumerable<Product> products)
         {
             using (var writer = new StreamWriter(path, false, new UTF8Encoding(true)))
             {
-                writer.WriteLine("商品名称,SKU名称,售价（元）,货运成本（元）,售前退货率,1小时内退款率,售后退货率,平台扣点加扣税,保本ROI,ROI出价,净成交ROI出价,毛利率,店铺名称,端口名称,状态");
+                writer.WriteLine(ExportHeader);
                 foreach (var p in products)
                 {
                     Func<double, string> text = v => v.ToString("G17", CultureInfo.InvariantCulture);

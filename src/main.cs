@@ -14,6 +14,7 @@ using System.Windows.Controls;
 using System.Windows.Shapes;
 using System.Web.Script.Serialization;
 using System.Xml.Linq;
+using Roi;
 using Microsoft.Win32;
 
 static class Program {
@@ -68,7 +69,7 @@ static class Program {
             try {
                 Application app = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
                 while (true) {
-                    CloudClient client = CloudLogin.Show(null);
+                    CloudClient client = CloudLogin.Show(Environment.GetEnvironmentVariable("ROI_CLOUD_URL"));
                     if (client == null) break;
                     AppWindow window = new AppWindow(client.Catalog, null, client);
                     window.Window.ShowDialog();

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Text;
 using System.Web.Script.Serialization;
+using Roi;
 
 /// <summary>Small synchronous HTTPS client for the ROI product cloud.</summary>
 public sealed class CloudClient {

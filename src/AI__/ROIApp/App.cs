@@ -15,6 +15,7 @@ using System.Windows.Media.Imaging;
 using System.Windows.Markup;
 using System.Windows.Threading;
 using Microsoft.Win32;
+using Roi;
 
 public sealed class AppWindow {
     [DllImport("user32.dll", EntryPoint="SendMessage")]
