@@ -20,16 +20,7 @@ namespace Roi
         {
             var items = products.ToList();
             var rows = new List<object[]> { Catalog.ExportHeader.Split(',') };
-            foreach (var p in items)
-            {
-                bool safe = p.Contribution > 0;
-                rows.Add(new object[]
-                {
-                    p.GroupName, p.Name, p.Price, p.Cost, p.PreRefund, p.HourRefund, p.PostRefund, p.Fee,
-                    safe ? (object)p.BreakEven : null, safe ? (object)p.Bid : null, safe ? (object)p.NetBid : null,
-                    p.Margin, p.Shop, p.Port, safe ? "可计算" : "当前参数无法保本"
-                });
-            }
+            rows.AddRange(items.Select(Catalog.ExportRow));
             var means = new object[rows[0].Length];
             means[0] = "勾选 SKU 算术平均";
             try

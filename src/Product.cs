@@ -186,23 +186,26 @@ namespace Roi
         /// <summary>CSV 与 Excel 导出共用的表头。</summary>
         public const string ExportHeader = "商品名称,SKU名称,售价（元）,货运成本（元）,售前退货率,1小时内退款率,售后退货率,平台扣点加扣税,保本ROI,ROI出价,净成交ROI出价,毛利率,店铺名称,端口名称,状态";
 
+        /// <summary>一个 SKU 在导出表中的一行：文字为 string，数值为 double，无法保本时三项 ROI 为 null。</summary>
+        public static object[] ExportRow(Product p)
+        {
+            bool safe = p.Contribution > 0;
+            return new object[]
+            {
+                p.GroupName, p.Name, p.Price, p.Cost, p.PreRefund, p.HourRefund, p.PostRefund, p.Fee,
+                safe ? (object)p.BreakEven : null, safe ? (object)p.Bid : null, safe ? (object)p.NetBid : null,
+                p.Margin, p.Shop, p.Port, safe ? "可计算" : "当前参数无法保本"
+            };
+        }
+
         public static void Export(string path, IEnumerable<Product> products)
         {
             using (var writer = new StreamWriter(path, false, new UTF8Encoding(true)))
             {
                 writer.WriteLine(ExportHeader);
                 foreach (var p in products)
-                {
-                    Func<double, string> text = v => v.ToString("G17", CultureInfo.InvariantCulture);
-                    writer.WriteLine(string.Join(",", new[]
-                    {
-                        CsvText(p.GroupName), CsvText(p.Name), text(p.Price), text(p.Cost), text(p.PreRefund), text(p.HourRefund),
-                        text(p.PostRefund), text(p.Fee), p.Contribution > 0 ? text(p.BreakEven) : "",
-                        p.Contribution > 0 ? text(p.Bid) : "", p.Contribution > 0 ? text(p.NetBid) : "",
-                        text(p.Margin), CsvText(p.Shop), CsvText(p.Port),
-                        CsvText(p.Contribution > 0 ? "可计算" : "当前参数无法保本")
-                    }));
-                }
+                    writer.WriteLine(string.Join(",", ExportRow(p).Select(v =>
+                        v == null ? "" : v is double ? ((double)v).ToString("G17", CultureInfo.InvariantCulture) : CsvText((string)v))));
             }
         }
     }
