@@ -125,7 +125,7 @@ public sealed class AppWindow {
             OpenGroup(item.Name);};
         grid.SelectionChanged+=delegate{if(loading)return;var item=grid.SelectedItem as Product;if(item==null||(selected!=null&&item.Id==selected.Id))return;
             if(!ResolveChanges()){SelectRow();return;}
-            LoadProduct(item);};
+            LoadProduct(item);SelectRow();};
         grid.MouseDoubleClick+=delegate{if(activeGroup==null&&selected!=null&&ResolveChanges())OpenGroup(selected.GroupName);};
         Window.Closing+=delegate(object sender,CancelEventArgs e){autosave.Stop();if(!ResolveChanges())e.Cancel=true;};
         RebuildFilter();RefreshGrid();LoadProduct(catalog.Products.FirstOrDefault());SelectRow();
