@@ -26,7 +26,7 @@ public sealed class CloudLogin
 
     private CloudLogin(string baseUrl, CloudClient existing)
     {
-        Client = existing != null ? existing : new CloudClient(baseUrl ?? "https://roi-cloud.example/roi-api/v1");
+        Client = existing ?? new CloudClient(baseUrl ?? CloudClient.DefaultBaseUrl);
         passwordOnly = existing != null;
         using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("CloudLogin.xaml"))
         {
