@@ -54,7 +54,7 @@ public sealed class AppWindow {
             icon.Freeze();
             Window.Icon=icon;
         }
-        ((Image)Find<Image>("AppLogo")).Source=Window.Icon;
+        Find<Image>("AppLogo").Source=Window.Icon;
         Window.MinHeight=Math.Min(Window.MinHeight,SystemParameters.WorkArea.Height-20);
         Window.MinWidth=Math.Min(Window.MinWidth,SystemParameters.WorkArea.Width-20);
         Window.MaxWidth=SystemParameters.WorkArea.Width;
@@ -72,7 +72,7 @@ public sealed class AppWindow {
             };
             Find<StackPanel>("AccountControls").Visibility=Visibility.Visible;
             Text("AccountName",cloud.User.DisplayName);
-            ((TextBlock)Find<TextBlock>("AccountName")).ToolTip=cloud.User.Username;
+            Find<TextBlock>("AccountName").ToolTip=cloud.User.Username;
             Click("ChangePassword",()=>{if(ResolveChanges())CloudLogin.ChangePassword(Window,cloud);});
             Click("SignOut",()=>{if(ResolveChanges()){SwitchAccount=true;Window.Close();}});
         }
@@ -97,7 +97,7 @@ public sealed class AppWindow {
         Click("CloseWindow",()=>Window.Close());
         Click("MinWindow",()=>Window.WindowState=WindowState.Minimized);
         Click("MaxWindow",()=>Window.WindowState=Window.WindowState==WindowState.Maximized?WindowState.Normal:WindowState.Maximized);
-        ((Grid)Find<Grid>("TitleBar")).MouseLeftButtonDown+=delegate(object sender,MouseButtonEventArgs e){
+        Find<Grid>("TitleBar").MouseLeftButtonDown+=delegate(object sender,MouseButtonEventArgs e){
             if(e.ClickCount==2)Window.WindowState=Window.WindowState==WindowState.Maximized?WindowState.Normal:WindowState.Maximized;else Window.DragMove();
         };
         Click("SaveSku",()=>SaveSelected(false));
@@ -106,8 +106,8 @@ public sealed class AppWindow {
         Click("AddSku",()=>NewSku(true));
         Click("DeleteSku",()=>DeleteSku());
         Click("DeleteProducts",()=>{
-            try{DeleteMarkedProducts(message=>System.Windows.MessageBox.Show(Window,message,"删除所选商品",MessageBoxButton.YesNo,MessageBoxImage.Warning,MessageBoxResult.No)==MessageBoxResult.Yes);}
-            catch(Exception ex){Text("Status","删除未保存，原商品已保留。");System.Windows.MessageBox.Show(Window,"删除没有保存，原商品已保留。\n"+ex.Message,"删除失败");}
+            try{DeleteMarkedProducts(message=>MessageBox.Show(Window,message,"删除所选商品",MessageBoxButton.YesNo,MessageBoxImage.Warning,MessageBoxResult.No)==MessageBoxResult.Yes);}
+            catch(Exception ex){Text("Status","删除未保存，原商品已保留。");MessageBox.Show(Window,"删除没有保存，原商品已保留。\n"+ex.Message,"删除失败");}
         });
         Click("AllProducts",()=>{if(ResolveChanges())OpenGroup(null);});
         Click("AddImage",()=>AddImage());
@@ -199,7 +199,7 @@ public sealed class AppWindow {
             :"商品详情 · "+catalog.Products.Count(p=>p.GroupName==activeGroup)+" 个 SKU · 独立定价与计算");
         ImageSource image=draftProduct?selected.Thumbnail
             :activeGroup==null?null:catalog.Products.Where(p=>p.GroupName==name).Select(p=>p.Thumbnail).FirstOrDefault(i=>i!=null);
-        ((System.Windows.Controls.Image)Find<System.Windows.Controls.Image>("ProductImage")).Source=image;
+        Find<Image>("ProductImage").Source=image;
         Find<Button>("AddImage").Content=image==null?"＋ 添加图片":"更换商品图片";
         Find<Button>("AddImage").IsEnabled=activeGroup!=null || draftProduct;
         Find<Button>("AddImage").ToolTip=string.IsNullOrEmpty(name)?"添加商品封面":"为“"+name+"”的全部 SKU 设置图片";
@@ -227,7 +227,7 @@ public sealed class AppWindow {
         autosave.Stop();
         var dialog=new OpenFileDialog{Title="选择商品图片",Filter="商品图片 (*.png;*.jpg;*.jpeg;*.bmp)|*.png;*.jpg;*.jpeg;*.bmp",CheckFileExists=true,Multiselect=false};
         try{if(dialog.ShowDialog(Window)==true)SetProductImage(dialog.FileName);}
-        catch(Exception ex){System.Windows.MessageBox.Show(Window,"图片未添加，原图片保留。\n"+ex.Message,"添加图片失败");}
+        catch(Exception ex){MessageBox.Show(Window,"图片未添加，原图片保留。\n"+ex.Message,"添加图片失败");}
         finally{string ignored;if(dirty && ReadForm(out ignored)!=null)autosave.Start();}
     }
 
@@ -354,7 +354,7 @@ public sealed class AppWindow {
         if(!dirty)return true;
         string error;
         var product=ReadForm(out error);
-        if(product==null){if(!automatic){System.Windows.MessageBox.Show(Window,error,"输入尚未完成");}return false;}
+        if(product==null){if(!automatic){MessageBox.Show(Window,error,"输入尚未完成");}return false;}
         int index=catalog.Products.FindIndex(p=>p.Id==product.Id);
         Product old=index<0?null:catalog.Products[index];
         if(index<0)catalog.Products.Add(product);else catalog.Products[index]=product;
@@ -363,7 +363,7 @@ public sealed class AppWindow {
             if(index<0)catalog.Products.Remove(product);else catalog.Products[index]=old;
             Text("Status","自动保存失败，修改仍在输入框内。"+ex.Message);
             Find<Button>("SaveSku").Content="重试保存";
-            if(!automatic){System.Windows.MessageBox.Show(Window,"未能保存："+ex.Message,"保存失败");}
+            if(!automatic){MessageBox.Show(Window,"未能保存："+ex.Message,"保存失败");}
             return false;
         }
         if(old!=null)old.PropertyChanged-=CheckedChanged;
@@ -382,12 +382,12 @@ public sealed class AppWindow {
         string error;
         if(ReadForm(out error)!=null){
             if(SaveSelected(false))return true;
-            if(cloud==null || System.Windows.MessageBox.Show(Window,"云端保存未完成。是否放弃本次未保存的输入？\n选择“否”可返回重试保存或导出备份。","保留未保存输入",
+            if(cloud==null || MessageBox.Show(Window,"云端保存未完成。是否放弃本次未保存的输入？\n选择“否”可返回重试保存或导出备份。","保留未保存输入",
                 MessageBoxButton.YesNo,MessageBoxImage.Warning,MessageBoxResult.No)!=MessageBoxResult.Yes)return false;
             LoadProduct(selected==null?null:catalog.Products.FirstOrDefault(p=>p.Id==selected.Id));
             return true;
         }
-        if(System.Windows.MessageBox.Show(Window,error+"\n当前输入无法自动保存。是否放弃未完成的输入？","输入尚未完成",
+        if(MessageBox.Show(Window,error+"\n当前输入无法自动保存。是否放弃未完成的输入？","输入尚未完成",
             MessageBoxButton.YesNo,MessageBoxImage.Question)!=MessageBoxResult.Yes)return false;
         LoadProduct(selected==null?null:catalog.Products.FirstOrDefault(p=>p.Id==selected.Id));
         return true;
@@ -424,13 +424,13 @@ public sealed class AppWindow {
         if(selected==null)return;
         var product=catalog.Products.FirstOrDefault(p=>p.Id==selected.Id);
         if(product==null){LoadProduct(null);RefreshGrid();return;}
-        if(System.Windows.MessageBox.Show(Window,"删除 SKU“"+product.Name+"”？","删除 SKU",MessageBoxButton.YesNo,MessageBoxImage.Question)!=MessageBoxResult.Yes){
+        if(MessageBox.Show(Window,"删除 SKU“"+product.Name+"”？","删除 SKU",MessageBoxButton.YesNo,MessageBoxImage.Question)!=MessageBoxResult.Yes){
             if(dirty)autosave.Start();return;
         }
         int index=catalog.Products.IndexOf(product);
         catalog.Products.Remove(product);
         try{catalog.Save(dataPath);}
-        catch(Exception ex){catalog.Products.Insert(index,product);System.Windows.MessageBox.Show(Window,"删除没有保存："+ex.Message);return;}
+        catch(Exception ex){catalog.Products.Insert(index,product);MessageBox.Show(Window,"删除没有保存："+ex.Message);return;}
         product.PropertyChanged-=CheckedChanged;
         LoadProduct(null);RebuildFilter();RefreshGrid();
         LoadProduct(visible.FirstOrDefault());SelectRow();Text("Status","已删除 SKU，并自动保存。");
@@ -460,7 +460,7 @@ public sealed class AppWindow {
     private void GroupSelected(){
         if(!ResolveChanges())return;
         var checkedRows=visible.Where(p=>p.IsChecked).ToList();
-        if(checkedRows.Count==0){System.Windows.MessageBox.Show(Window,"先勾选要归入同一商品的 SKU。","SKU 归组");return;}
+        if(checkedRows.Count==0){MessageBox.Show(Window,"先勾选要归入同一商品的 SKU。","SKU 归组");return;}
         var dialog=new Window{Owner=Window,Title="SKU 归组",Width=430,Height=240,WindowStartupLocation=WindowStartupLocation.CenterOwner,
             ResizeMode=ResizeMode.NoResize,Background=new SolidColorBrush(Color.FromRgb(245,245,247)),FontFamily=Window.FontFamily};
         var panel=new StackPanel{Margin=new Thickness(24)};
@@ -474,7 +474,7 @@ public sealed class AppWindow {
         if(dialog.ShowDialog()!=true)return;
         var old=checkedRows.ToDictionary(p=>p.Id,p=>p.GroupName);
         foreach(var row in checkedRows)row.GroupName=name.Text.Trim();
-        try{catalog.Save(dataPath);}catch(Exception ex){foreach(var row in checkedRows)row.GroupName=old[row.Id];System.Windows.MessageBox.Show(Window,"归组未保存："+ex.Message);return;}
+        try{catalog.Save(dataPath);}catch(Exception ex){foreach(var row in checkedRows)row.GroupName=old[row.Id];MessageBox.Show(Window,"归组未保存："+ex.Message);return;}
         OpenGroup(name.Text.Trim());
         Text("Status","已将 "+checkedRows.Count+" 个 SKU 归入“"+name.Text.Trim()+"”，并自动保存。");
     }
@@ -486,7 +486,7 @@ public sealed class AppWindow {
             rows=visible.ToList();
         }else if(dirty){
             string exportError;Product draft=ReadForm(out exportError);
-            if(draft==null){System.Windows.MessageBox.Show(Window,exportError+"\n请先完成输入，再导出备份。","无法导出");return;}
+            if(draft==null){MessageBox.Show(Window,exportError+"\n请先完成输入，再导出备份。","无法导出");return;}
             int draftIndex=rows.FindIndex(p=>p.Id==draft.Id);
             if(draftIndex<0)rows.Add(draft);else rows[draftIndex]=draft;
         }
@@ -496,12 +496,12 @@ public sealed class AppWindow {
             if(Path.GetExtension(dialog.FileName).Equals(".csv",StringComparison.OrdinalIgnoreCase))Catalog.Export(dialog.FileName,rows);
             else ExcelExport.Write(dialog.FileName,rows);
             Text("Status","已导出 "+rows.Count+" 个 SKU。"+(cloud!=null && dirty?"已包含当前输入；云端保存仍需重试。":"Excel 文件同时包含勾选 SKU 的三项平均 ROI。"));
-        }catch(Exception ex){System.Windows.MessageBox.Show(Window,"导出失败："+ex.Message,"导出失败");}
+        }catch(Exception ex){MessageBox.Show(Window,"导出失败："+ex.Message,"导出失败");}
     }
 
     private void Help(){
-        if(cloud!=null){System.Windows.MessageBox.Show(Window,"当前账号："+cloud.User.Username+"\n\n商品和图片保存在服务器，并与其他账号隔离。有效输入停止 0.8 秒后自动保存，成功后显示保存时间。\n\n网络失败时保留当前输入，可重试或导出备份；提示版本冲突时请先导出当前输入，再退出账号重新登录。\n\n点击左侧商品可添加图片和 SKU；勾选商品可批量删除。中间勾选 SKU 用于计算三项 ROI 算术平均。\n\n右上角可修改密码或退出账号，忘记密码请联系管理员。","账号版使用说明");return;}
-        System.Windows.MessageBox.Show(Window,"点击左侧商品卡片进入商品，在中间点击“新增 SKU”直接添加规格；每个 SKU 独立计算三项 ROI。\n\n点击“添加图片”或“更换商品图片”选择本地 PNG、JPG、BMP；同一商品的全部 SKU 共用封面。图片缩小后随数据保存，原图片移动后仍可显示。\n\n进入商品会自动勾选全部 SKU，也可手动勾选。三项 ROI 均按算术平均计算。包含无法保本项时，平均值提示不可用。\n\n“新增商品”建立商品及第一个 SKU。“归组”将勾选项归入同一商品；也可修改右侧“所属商品”。\n\n有效输入停止 0.8 秒后自动保存，输入未完成时保留上次有效数据。Excel 导出当前列表及勾选 SKU 的平均 ROI。\n\n出价系数 0.8，毛利扣减比例 17%，沿用原表。\n\n数据位置：\n"+dataPath+"\n关闭软件后复制该文件及 .bak 文件即可备份。","使用说明");
+        if(cloud!=null){MessageBox.Show(Window,"当前账号："+cloud.User.Username+"\n\n商品和图片保存在服务器，并与其他账号隔离。有效输入停止 0.8 秒后自动保存，成功后显示保存时间。\n\n网络失败时保留当前输入，可重试或导出备份；提示版本冲突时请先导出当前输入，再退出账号重新登录。\n\n点击左侧商品可添加图片和 SKU；勾选商品可批量删除。中间勾选 SKU 用于计算三项 ROI 算术平均。\n\n右上角可修改密码或退出账号，忘记密码请联系管理员。","账号版使用说明");return;}
+        MessageBox.Show(Window,"点击左侧商品卡片进入商品，在中间点击“新增 SKU”直接添加规格；每个 SKU 独立计算三项 ROI。\n\n点击“添加图片”或“更换商品图片”选择本地 PNG、JPG、BMP；同一商品的全部 SKU 共用封面。图片缩小后随数据保存，原图片移动后仍可显示。\n\n进入商品会自动勾选全部 SKU，也可手动勾选。三项 ROI 均按算术平均计算。包含无法保本项时，平均值提示不可用。\n\n“新增商品”建立商品及第一个 SKU。“归组”将勾选项归入同一商品；也可修改右侧“所属商品”。\n\n有效输入停止 0.8 秒后自动保存，输入未完成时保留上次有效数据。Excel 导出当前列表及勾选 SKU 的平均 ROI。\n\n出价系数 0.8，毛利扣减比例 17%，沿用原表。\n\n数据位置：\n"+dataPath+"\n关闭软件后复制该文件及 .bak 文件即可备份。","使用说明");
     }
 
     public void SmokeTest(string directory){
@@ -634,8 +634,8 @@ public sealed class AppWindow {
 
     private static T VisualChild<T>(DependencyObject parent) where T:DependencyObject {
         if(parent==null)return null;
-        for(int i=0;i<System.Windows.Media.VisualTreeHelper.GetChildrenCount(parent);i++){
-            var child=System.Windows.Media.VisualTreeHelper.GetChild(parent,i);
+        for(int i=0;i<VisualTreeHelper.GetChildrenCount(parent);i++){
+            var child=VisualTreeHelper.GetChild(parent,i);
             var match=child as T;
             if(match==null)match=VisualChild<T>(child);
             if(match!=null)return match;

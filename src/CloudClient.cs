@@ -90,7 +90,7 @@ public sealed class CloudClient {
             var reply = json.Deserialize<SessionReply>(Request("POST", "session",
                 json.Serialize(new { username = username.Trim(), password }), false));
             if (reply==null || string.IsNullOrEmpty(reply.token) || reply.token.Length > 4096 ||
-                System.Linq.Enumerable.Any(reply.token, c => c <= ' ' || c >= 127)) throw InvalidReply();
+                reply.token.Any(c => c <= ' ' || c >= 127)) throw InvalidReply();
             var user=ParseUser(reply.user);
             User=user; token=reply.token;
             Catalog=null; Revision=0; pendingBody=pendingContent=null;
@@ -113,10 +113,9 @@ public sealed class CloudClient {
                     throw InvalidReply();
                 catalog.Products.Add(p);
             }
-            if (System.Linq.Enumerable.Count(System.Linq.Enumerable.Distinct(
-                    catalog.Products.Select(p => p.Id))) != catalog.Products.Count)
+            if (catalog.Products.Select(p => p.Id).Distinct().Count() != catalog.Products.Count)
                 throw InvalidReply();
-            var images=new System.Collections.Generic.HashSet<string>(
+            var images=new HashSet<string>(
                 catalog.Products.Select(p=>p.ImageId).Where(id=>id!=null && id.Length>0));
             foreach (var id in images) {
                 string data;
@@ -209,10 +208,9 @@ public sealed class CloudClient {
     private static Snapshot MakeSnapshot(Catalog catalog) {
         if (catalog==null) throw new ArgumentNullException("catalog");
         if (catalog.Products.Any(p => p==null || string.IsNullOrEmpty(p.Id) || p.SourceRow<0 || p.Validate()!=null) ||
-            System.Linq.Enumerable.Count(System.Linq.Enumerable.Distinct(
-                catalog.Products.Select(p => p.Id))) != catalog.Products.Count)
+            catalog.Products.Select(p => p.Id).Distinct().Count() != catalog.Products.Count)
             throw new ArgumentException("商品数据尚未填写完整，请检查名称和数值。");
-        var ids=new System.Collections.Generic.HashSet<string>(
+        var ids=new HashSet<string>(
             catalog.Products.Select(p=>p.ImageId).Where(id=>id!=null && id.Length>0));
         var images=new SortedDictionary<string,string>(StringComparer.Ordinal);
         foreach (var id in ids) {

@@ -1,13 +1,16 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Xml;
+using System.Xml.Linq;
 
 namespace Roi
 {
-    public sealed class Product : System.ComponentModel.INotifyPropertyChanged
+    public sealed class Product : INotifyPropertyChanged
     {
         bool isChecked;
 
@@ -34,10 +37,10 @@ namespace Roi
             {
                 isChecked = value;
                 if (PropertyChanged != null)
-                    PropertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs("IsChecked"));
+                    PropertyChanged(this, new PropertyChangedEventArgs("IsChecked"));
             }
         }
-        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
+        public event PropertyChangedEventHandler PropertyChanged;
 
         public Product Copy()
         {
@@ -85,7 +88,7 @@ namespace Roi
     public sealed class Catalog
     {
         const long MaxDocumentSize = 256000000L;
-        public System.Action<Catalog> Persist;
+        public Action<Catalog> Persist;
         public List<Product> Products = new List<Product>();
         public Dictionary<string, string> Images = new Dictionary<string, string>();
 
@@ -98,17 +101,17 @@ namespace Roi
             return new[] { items.Average(p => p.BreakEven), items.Average(p => p.Bid), items.Average(p => p.NetBid) };
         }
 
-        static string Value(System.Xml.Linq.XElement e, string key) { return (string)e.Element(key) ?? ""; }
-        static double Number(System.Xml.Linq.XElement e, string key)
+        static string Value(XElement e, string key) { return (string)e.Element(key) ?? ""; }
+        static double Number(XElement e, string key)
         {
             return double.Parse(Value(e, key), CultureInfo.InvariantCulture);
         }
         public static Catalog Read(Stream stream)
         {
-            System.Xml.Linq.XDocument doc;
-            var settings = new System.Xml.XmlReaderSettings { DtdProcessing = System.Xml.DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = MaxDocumentSize };
-            using (var reader = System.Xml.XmlReader.Create(stream, settings))
-                doc = System.Xml.Linq.XDocument.Load(reader);
+            XDocument doc;
+            var settings = new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit, XmlResolver = null, MaxCharactersInDocument = MaxDocumentSize };
+            using (var reader = XmlReader.Create(stream, settings))
+                doc = XDocument.Load(reader);
             if (doc.Root == null || doc.Root.Name != "Catalog" || (string)doc.Root.Attribute("version") != "1")
                 throw new InvalidDataException("无法识别的数据文件。原文件未被修改。");
             var result = new Catalog();
@@ -149,22 +152,22 @@ namespace Roi
         {
             if (Persist != null) { Persist(this); return; }
             var usedImages = new HashSet<string>(Products.Select(p => p.ImageId));
-            var doc = new System.Xml.Linq.XElement("Catalog", new System.Xml.Linq.XAttribute("version", "1"),
-                new System.Xml.Linq.XElement("Images", Images.Where(kv => usedImages.Contains(kv.Key)).Select(kv =>
-                    new System.Xml.Linq.XElement("Image", new System.Xml.Linq.XAttribute("id", kv.Key), kv.Value))),
-                new System.Xml.Linq.XElement("Products", Products.Select(p =>
-                    new System.Xml.Linq.XElement("Product", new System.Xml.Linq.XAttribute("id", p.Id),
-                        new System.Xml.Linq.XElement("Name", p.Name), new System.Xml.Linq.XElement("GroupName", p.GroupName),
-                        new System.Xml.Linq.XElement("SourceRow", p.SourceRow), new System.Xml.Linq.XElement("Shop", p.Shop), new System.Xml.Linq.XElement("Port", p.Port),
-                        new System.Xml.Linq.XElement("ImageId", p.ImageId), new System.Xml.Linq.XElement("Notes", p.Notes),
-                        new System.Xml.Linq.XElement("Price", p.Price), new System.Xml.Linq.XElement("Cost", p.Cost),
-                        new System.Xml.Linq.XElement("PreRefund", p.PreRefund), new System.Xml.Linq.XElement("HourRefund", p.HourRefund),
-                        new System.Xml.Linq.XElement("PostRefund", p.PostRefund), new System.Xml.Linq.XElement("Fee", p.Fee)))));
+            var doc = new XElement("Catalog", new XAttribute("version", "1"),
+                new XElement("Images", Images.Where(kv => usedImages.Contains(kv.Key)).Select(kv =>
+                    new XElement("Image", new XAttribute("id", kv.Key), kv.Value))),
+                new XElement("Products", Products.Select(p =>
+                    new XElement("Product", new XAttribute("id", p.Id),
+                        new XElement("Name", p.Name), new XElement("GroupName", p.GroupName),
+                        new XElement("SourceRow", p.SourceRow), new XElement("Shop", p.Shop), new XElement("Port", p.Port),
+                        new XElement("ImageId", p.ImageId), new XElement("Notes", p.Notes),
+                        new XElement("Price", p.Price), new XElement("Cost", p.Cost),
+                        new XElement("PreRefund", p.PreRefund), new XElement("HourRefund", p.HourRefund),
+                        new XElement("PostRefund", p.PostRefund), new XElement("Fee", p.Fee)))));
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             var temp = path + "." + Guid.NewGuid().ToString("N") + ".tmp";
             try
             {
-                new System.Xml.Linq.XDocument(doc).Save(temp);
+                new XDocument(doc).Save(temp);
                 if (new FileInfo(temp).Length > MaxDocumentSize)
                     throw new InvalidDataException("图片与商品数据总量超过 256 MB，请使用更小的图片。原数据未覆盖。");
                 if (File.Exists(path))
@@ -210,7 +213,7 @@ namespace Roi
         }
     }
 
-    public sealed class ProductGroupView : System.ComponentModel.INotifyPropertyChanged
+    public sealed class ProductGroupView : INotifyPropertyChanged
     {
         bool isMarked;
         public string Name { get; set; }
@@ -224,9 +227,9 @@ namespace Roi
                 if (isMarked == value) return;
                 isMarked = value;
                 if (PropertyChanged != null)
-                    PropertyChanged(this, new System.ComponentModel.PropertyChangedEventArgs("IsMarked"));
+                    PropertyChanged(this, new PropertyChangedEventArgs("IsMarked"));
             }
         }
-        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
+        public event PropertyChangedEventHandler PropertyChanged;
     }
 }
