@@ -91,8 +91,7 @@ public sealed class CloudClient {
                 json.Serialize(new { username = username.Trim(), password }), false));
             if (reply==null || string.IsNullOrEmpty(reply.token) || reply.token.Length > 4096 ||
                 reply.token.Any(c => c <= ' ' || c >= 127)) throw InvalidReply();
-            var user=ParseUser(reply.user);
-            User=user; token=reply.token;
+            User=ParseUser(reply.user); token=reply.token;
             Catalog=null; Revision=0; pendingBody=pendingContent=null;
         }
     }
@@ -300,22 +299,22 @@ public sealed class CloudClient {
             a.Login(userA,passwordA); b.Login(userB,passwordB);
             if (a.User.MustChangePassword) { a.ChangePassword(passwordA,passwordA+"-changed"); passwordA+="-changed"; }
             if (b.User.MustChangePassword) { b.ChangePassword(passwordB,passwordB+"-changed"); passwordB+="-changed"; }
-            var all=a.LoadCatalog(); var otherEmpty=b.LoadCatalog();
-            if (all.Products.Count!=0 || otherEmpty.Products.Count!=0)
+            var catalogA=a.LoadCatalog(); var catalogB=b.LoadCatalog();
+            if (catalogA.Products.Count!=0 || catalogB.Products.Count!=0)
                 throw new Exception("自测需要空白账号，已停止。");
             staleA.Login(userA,passwordA);
             var staleCatalog=staleA.LoadCatalog();
             var p=new Product{ Id=Guid.NewGuid().ToString(), Name="独立 SKU", GroupName="账号 A 测试商品", Price=30, Cost=10 };
-            all.Products.Add(p); a.Save(all);
+            catalogA.Products.Add(p); a.Save(catalogA);
             if (a.Revision!=1 || a.LoadCatalog().Products.Count!=1 || b.LoadCatalog().Products.Count!=0)
                 throw new Exception("账号数据隔离或保存失败。");
             // A save that can never be accepted must not permanently wedge this
             // client: stop resending it, preserve the user's fix as the next save.
             string oldName=p.Name; p.Name=new string('x',1000);
             bool rejected=false;
-            try { a.Save(all); } catch (CloudException oversized) { rejected=oversized.StatusCode==400; }
+            try { a.Save(catalogA); } catch (CloudException oversized) { rejected=oversized.StatusCode==400; }
             if (!rejected) throw new Exception("服务端未拒绝超长商品名。");
-            p.Name=oldName; a.Save(all);
+            p.Name=oldName; a.Save(catalogA);
             if (a.Revision!=2) throw new Exception("修正输入后仍无法保存。");
 
             bool conflicted=false;

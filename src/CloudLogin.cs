@@ -8,7 +8,7 @@ using System.Windows.Markup;
 using System.Windows.Media.Imaging;
 
 /// <summary>
-/// Modal client-server unlock and forced first-use password change prompt.
+/// Modal sign-in to the ROI cloud and forced first-use password change prompt.
 /// </summary>
 public sealed class CloudLogin
 {

@@ -99,33 +99,33 @@ static class Program {
         Near(averages[0], 2.3179894966833805);
         Near(averages[1], 2.8974868708542254);
         Near(averages[2], 2.752612527311514);
-        Product referral = group[0].Copy();
-        double baseBid = referral.Bid;
-        referral.HourRefund = .25;
-        Near(referral.NetBid, baseBid * .75);
-        Near(referral.Bid, baseBid);
+        Product probe = group[0].Copy();
+        double baseBid = probe.Bid;
+        probe.HourRefund = .25;
+        Near(probe.NetBid, baseBid * .75);
+        Near(probe.Bid, baseBid);
 
-        referral.Price = 0;
-        Check(referral.Validate() != null, "零售价未校验");
-        referral.Price = 10;
-        referral.Cost = -1;
-        Check(referral.Validate() != null, "负成本未校验");
-        referral.Cost = 100;
-        Check(referral.Contribution < 0 && referral.SafeBreakEven == null, "亏损出价未屏蔽");
+        probe.Price = 0;
+        Check(probe.Validate() != null, "零售价未校验");
+        probe.Price = 10;
+        probe.Cost = -1;
+        Check(probe.Validate() != null, "负成本未校验");
+        probe.Cost = 100;
+        Check(probe.Contribution < 0 && probe.SafeBreakEven == null, "亏损出价未屏蔽");
         bool rejectedLoss = false;
-        try { Catalog.Averages(new[] { group[0], referral }); } catch (InvalidOperationException) { rejectedLoss = true; }
+        try { Catalog.Averages(new[] { group[0], probe }); } catch (InvalidOperationException) { rejectedLoss = true; }
         Check(rejectedLoss, "平均值静默丢弃亏损SKU");
-        referral.PreRefund = .90;
-        referral.PostRefund = .20;
-        Check(referral.Validate() != null, "退款合计未校验");
-        referral.PreRefund = .10;
-        referral.PostRefund = .02;
-        referral.HourRefund = 1.1;
-        Check(referral.Validate() != null, "退款上限未校验");
-        referral.HourRefund = referral.Fee = referral.Cost = 0;
-        Check(referral.Validate() == null, "合法零值被拒绝");
-        referral.Price = Double.NaN;
-        Check(referral.Validate() != null, "NaN未校验");
+        probe.PreRefund = .90;
+        probe.PostRefund = .20;
+        Check(probe.Validate() != null, "退款合计未校验");
+        probe.PreRefund = .10;
+        probe.PostRefund = .02;
+        probe.HourRefund = 1.1;
+        Check(probe.Validate() != null, "退款上限未校验");
+        probe.HourRefund = probe.Fee = probe.Cost = 0;
+        Check(probe.Validate() == null, "合法零值被拒绝");
+        probe.Price = Double.NaN;
+        Check(probe.Validate() != null, "NaN未校验");
 
         Check(catalog.Products.Select(p => p.GroupName).Distinct().Count() == 157, "商品组数量错误");
         Check(catalog.Products.GroupBy(p => p.GroupName).Count(g => g.Count() > 1) == 54, "多SKU数量错误");
